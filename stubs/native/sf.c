@@ -657,3 +657,251 @@ EXPORT double GetSF2RSteps(void *sf)
 	Model *m = model2(sf);
 	return m ? m->p.rsteps : 0;
 }
+
+/* A new container with the scalars and comment of src and no features yet. */
+static Model *derive(Model *src)
+{
+	Model *m = obj_new(T_SF, sizeof(Model));
+	m->p = src->p;
+	m->p.nfeat = 0;
+	m->p.ncomment = 0;
+	SetSFCommentW(m, src->comment);
+	return m;
+}
+
+/* Widens the feature window until it holds every feature. */
+static Model *fit_window(Model *m)
+{
+	for (int i = 0; i < m->p.nfeat; i++)
+	{
+		int l = (int)floor(m->f[i].x), t = (int)floor(m->f[i].y), r = (int)ceil(m->f[i].x), b = (int)ceil(m->f[i].y);
+		m->p.fwl = l < m->p.fwl ? l : m->p.fwl;
+		m->p.fwt = t < m->p.fwt ? t : m->p.fwt;
+		m->p.fwr = r > m->p.fwr ? r : m->p.fwr;
+		m->p.fwb = b > m->p.fwb ? b : m->p.fwb;
+	}
+	return m;
+}
+
+EXPORT void *CreateSFCircle(double r, int threshold, int gradientType)
+{
+	if (!(r > 0) || gradientType < 0 || gradientType > 1)
+		return NULL;
+	Model *m = model_new(1, gradientType, threshold);
+	int n = r < 0.5 / PI ? 1 : (int)lround(2 * PI * r);
+	for (int i = 0; i < n; i++)
+		add_feature(m, r * cos(2 * PI * i / n), r * sin(2 * PI * i / n), (int)lround(256.0 * i / n), 0);
+	return fit_window(m);
+}
+
+EXPORT void *CreateSFSegment(double alpha, int length, int threshold, int gradientType)
+{
+	if (length <= 0 || gradientType < 0 || gradientType > 1)
+		return NULL;
+	Model *m = model_new(1, gradientType, threshold);
+	double c = cos(alpha * PI / 180), s = sin(alpha * PI / 180);
+	for (int i = 0; i < length; i++)
+	{
+		double t = i - (length - 1) / 2.0;
+		add_feature(m, t * c, t * s, (int)lround((alpha + 90) * 256 / 360), 0);
+	}
+	return fit_window(m);
+}
+
+EXPORT void *CreateDuplicateSF(void *sf)
+{
+	Model *src = model(sf), *m = src ? derive(src) : NULL;
+	for (int i = 0; m && i < src->p.nfeat; i++)
+		add_feature(m, src->f[i].x, src->f[i].y, src->f[i].dir, src->f[i].cls);
+	return m;
+}
+
+EXPORT void *CreateTranslatedSF(void *sf, int dx, int dy)
+{
+	Model *m = CreateDuplicateSF(sf);
+	for (int i = 0; m && i < m->p.nfeat; i++)
+	{
+		m->f[i].x += dx;
+		m->f[i].y += dy;
+	}
+	if (m)
+	{
+		m->p.fwl += dx;
+		m->p.fwr += dx;
+		m->p.fwt += dy;
+		m->p.fwb += dy;
+	}
+	return m;
+}
+
+typedef struct { double a11, a12, a21, a22; } Matrix;
+
+/* Offsets go through the matrix; a direction, the normal of an edge, goes through its inverse
+ * transposed, so that it stays normal to the transformed edge. */
+EXPORT void *CreateTransformedSF(void *sf, Matrix t)
+{
+	Model *m = CreateDuplicateSF(sf);
+	double sign = t.a11 * t.a22 - t.a12 * t.a21 < 0 ? -1 : 1;
+	for (int i = 0; m && i < m->p.nfeat; i++)
+	{
+		Feature *f = &m->f[i];
+		double x = f->x, y = f->y, nx = cos(f->dir * PI / 128), ny = sin(f->dir * PI / 128);
+		f->x = t.a11 * x + t.a12 * y;
+		f->y = t.a21 * x + t.a22 * y;
+		f->dir = direction(sign * (t.a22 * nx - t.a21 * ny), sign * (t.a11 * ny - t.a12 * nx));
+	}
+	return m ? fit_window(m) : NULL;
+}
+
+EXPORT void *CreateContrastReversedSF(void *sf)
+{
+	Model *m = CreateDuplicateSF(sf);
+	for (int i = 0; m && i < m->p.nfeat; i++)
+		m->f[i].dir = (m->f[i].dir + 128) & 255;
+	return m;
+}
+
+/* numAccus * numPerAccu copies turned from alpha0 to alpha1 degrees, ends included; class k
+ * holds copies k * numPerAccu .. (k + 1) * numPerAccu - 1. */
+EXPORT void *CreateRSymmetricSF(void *sf, double alpha0, double alpha1, int numAccus, int numPerAccu)
+{
+	Model *src = model(sf);
+	if (!src || numAccus <= 0 || numPerAccu <= 0)
+		return NULL;
+	Model *m = derive(src);
+	int n = numAccus * numPerAccu;
+	m->p.classes = numAccus;
+	for (int k = 0; k < n; k++)
+	{
+		double a = n > 1 ? alpha0 + (alpha1 - alpha0) * k / (n - 1) : alpha0;
+		double c = cos(a * PI / 180), s = sin(a * PI / 180);
+		for (int i = 0; i < src->p.nfeat; i++)
+		{
+			Feature *f = &src->f[i];
+			add_feature(m, c * f->x - s * f->y, s * f->x + c * f->y, f->dir + (int)lround(a * 256 / 360), k / numPerAccu);
+		}
+	}
+	return fit_window(m);
+}
+
+EXPORT void *CreateSelectedSF(void *sf, int number)
+{
+	Model *src = model(sf);
+	if (!src || number < 0 || number >= src->p.classes)
+		return NULL;
+	Model *m = derive(src);
+	m->p.classes = 1;
+	for (int i = 0; i < src->p.nfeat; i++)
+		if (src->f[i].cls == number)
+			add_feature(m, src->f[i].x, src->f[i].y, src->f[i].dir, 0);
+	return m;
+}
+
+EXPORT void *DeleteSFFeatures(void *sf, int left, int top, int right, int bottom)
+{
+	Model *src = model(sf), *m = src ? derive(src) : NULL;
+	for (int i = 0; m && i < src->p.nfeat; i++)
+	{
+		Feature *f = &src->f[i];
+		if (f->x < left || f->x > right || f->y < top || f->y > bottom)
+			add_feature(m, f->x, f->y, f->dir, f->cls);
+	}
+	return m;
+}
+
+/* Both feature lists in sf1's window; sf2's classes follow sf1's when they are concatenated. */
+static void *combine(void *sf1, void *sf2, int concatenate)
+{
+	Model *a = model(sf1), *b = model(sf2);
+	if (!a || !b || a->p.fwl != b->p.fwl || a->p.fwt != b->p.fwt || a->p.fwr != b->p.fwr || a->p.fwb != b->p.fwb)
+		return NULL;
+	Model *m = CreateDuplicateSF(a);
+	int shift = concatenate ? a->p.classes : 0;
+	for (int i = 0; i < b->p.nfeat; i++)
+		add_feature(m, b->f[i].x, b->f[i].y, b->f[i].dir, b->f[i].cls + shift);
+	m->p.classes = b->p.classes + shift > a->p.classes ? b->p.classes + shift : a->p.classes;
+	return m;
+}
+
+EXPORT void *MergeSF(void *sf1, void *sf2)
+{
+	return combine(sf1, sf2, 0);
+}
+
+EXPORT void *ConcatenateSF(void *sf1, void *sf2)
+{
+	return combine(sf1, sf2, 1);
+}
+
+EXPORT void *GetSFImage(int classID, void *sf)
+{
+	Model *m = model(sf);
+	if (!m || classID < 0 || classID >= m->p.classes)
+		return NULL;
+	int w = m->p.fwr - m->p.fwl + 1, h = m->p.fwb - m->p.fwt + 1;
+	Img *img = img_new(w, h, 1);
+	for (int i = 0; img && i < m->p.nfeat; i++)
+	{
+		long x = lround(m->f[i].x) - m->p.fwl, y = lround(m->f[i].y) - m->p.fwt;
+		if (m->f[i].cls == classID && x >= 0 && x < w && y >= 0 && y < h)
+			img->data[y * w + x] = 255;
+	}
+	return img;
+}
+
+EXPORT int SFGradHistogram(void *image, int index, int left, int top, int right, int bottom, int filterType, int *histogram)
+{
+	Img *img = obj_check(image, T_IMG);
+	if (!img_plane(img, index) || filterType < 0 || filterType > 3)
+		return 0;
+	int n, counts[256] = { 0 };
+	Edge *e = edges(img, index, filterType, 0, left, top, right, bottom, &n);
+	for (int i = 0; i < n; i++)
+		counts[e[i].dir]++;
+	for (int i = 0; i < 256; i++)
+		histogram[i] = n ? (int)lround(counts[i] * 100.0 * 256 / n) : 0;
+	free(e);
+	return 1;
+}
+
+EXPORT int GetSF2EdgeImage(void *image, int index, void **out)
+{
+	Img *img = obj_check(image, T_IMG);
+	*out = NULL;
+	if (!img_plane(img, index))
+		return 0;
+	int n;
+	Edge *e = edges(img, index, model_filter(1), 0, 0, 0, img->w - 1, img->h - 1, &n);
+	Img *o = img_new(img->w, img->h, 1);
+	for (int i = 0; i < n; i++)
+		o->data[e[i].y * img->w + e[i].x] = e[i].mag > 255 ? 255 : (uint8_t)lround(e[i].mag);
+	free(e);
+	*out = o;
+	return 1;
+}
+
+/* Each plane: the 3x3 mean (of the pixels inside the image) at every second pixel. */
+EXPORT int PyramidFilter(void *image, void **out)
+{
+	Img *img = obj_check(image, T_IMG);
+	*out = NULL;
+	if (!img || img->w < 2 || img->h < 2)
+		return 0;
+	Img *o = img_new(img->w / 2, img->h / 2, img->planes);
+	for (int p = 0; p < img->planes; p++)
+		for (int y = 0; y < o->h; y++)
+			for (int x = 0; x < o->w; x++)
+			{
+				int sum = 0, count = 0;
+				for (int v = 2 * y - 1; v <= 2 * y + 1; v++)
+					for (int u = 2 * x - 1; u <= 2 * x + 1; u++)
+						if (u >= 0 && u < img->w && v >= 0 && v < img->h)
+						{
+							sum += img_plane(img, p)[v * img->w + u];
+							count++;
+						}
+				img_plane(o, p)[y * o->w + x] = (uint8_t)((sum + count / 2) / count);
+			}
+	*out = o;
+	return 1;
+}
