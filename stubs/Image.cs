@@ -152,14 +152,6 @@ namespace Cvb
 		}
 
 		/// <summary>
-		/// Add a reference to an image or pixel list; gives the new count
-		/// </summary>
-		public static int ShareObject(OBJ obj)
-		{
-			return ShareObj(obj);
-		}
-
-		/// <summary>
 		/// Drop a reference to an image or pixel list; gives the references that remain
 		/// </summary>
 		public static int ReleaseObject(OBJ obj)
