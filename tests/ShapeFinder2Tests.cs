@@ -74,6 +74,9 @@ public class ShapeFinder2Tests
 		Image.PIXELLIST f, c;
 		Assert.True(ShapeFinder.SF2.GetSF2Features(exex, out f, out c, out scale));
 		Assert.Equal(5, scale);
+		// The shared form owns its reference: disposing it is the only release needed.
+		using (SharedSF shared = ShapeFinder.SF2.CreateSharedSF2ExEx(Trained, 0, 30, 30, 0, 1, -25, -25, 25, 25, 40, 0, 5, Range, square, true, 3, 0.5))
+			Assert.Equal(m, ShapeFinder.GetSFFeatureNumber(shared));
 
 		// MinFeatureNumber raises the threshold until no more features than that remain.
 		ShapeFinder.SF few = ShapeFinder.SF2.CreateSF2(Trained, 0, 30, 30, 0, 1, -25, -25, 25, 25, 40, 100, Range, null);

@@ -790,7 +790,7 @@ namespace Cvb
 			/// <summary>
 			/// Create Shape Finder 2 with advanced parameters
 			/// </summary>
-			public static SF CreateSharedSF2ExEx(
+			public static SharedSF CreateSharedSF2ExEx(
 				Image.IMG img,
 				int Index,
 				int MX,
@@ -811,7 +811,7 @@ namespace Cvb
 				double Delta
 				)
 			{
-				return (SF)new SharedSF(ShapeFinderLib.CreateSF2ExEx(
+				return new SharedSF(ShapeFinderLib.CreateSF2ExEx(
 					(Image.OBJ)img,
 					Index,
 					MX,
