@@ -318,7 +318,7 @@ namespace Cvb
 			{
 				// The returned SF owns one native reference that is not counted by this wrapper,
 				// so the caller must release it with ReleaseSF.
-				return (SF)ShapeFinderLib.CreateSF2(
+				return ShapeFinderLib.CreateSF2(
 					(Image.OBJ)img,
 					Index,
 					MX,
@@ -397,7 +397,7 @@ namespace Cvb
 				Image.PIXELLIST DontCareList
 				)
 			{
-				return (SF)ShapeFinderLib.CreateSF2Ex(
+				return ShapeFinderLib.CreateSF2Ex(
 					(Image.OBJ)img,
 					Index,
 					MX,
@@ -475,7 +475,7 @@ namespace Cvb
 				// even when ret is false, so check ret before using results.
 				IntPtr ptr;
 				bool ret = ShapeFinderLib.SF2Search(
-					(IntPtr)sf,
+					sf,
 					(Image.OBJ)img,
 					Index,
 					Left,
@@ -503,7 +503,7 @@ namespace Cvb
 			{
 				IntPtr ptr;
 				bool ret = ShapeFinderLib.SF2Search(
-					(IntPtr)sf,
+					sf,
 					(Image.OBJ)img,
 					Index,
 					Left,
@@ -536,7 +536,7 @@ namespace Cvb
 			{
 				IntPtr ptr;
 				bool ret = ShapeFinderLib.SF2SearchEx(
-					(IntPtr)sf,
+					sf,
 					(Image.OBJ)img,
 					Index,
 					Left,
@@ -565,7 +565,7 @@ namespace Cvb
 			{
 				IntPtr ptr;
 				bool ret = ShapeFinderLib.SF2SearchEx(
-					(IntPtr)sf,
+					sf,
 					(Image.OBJ)img,
 					Index,
 					Left,
@@ -765,7 +765,7 @@ namespace Cvb
 				double Delta
 				)
 			{
-				return (SF)ShapeFinderLib.CreateSF2ExEx(
+				return ShapeFinderLib.CreateSF2ExEx(
 					(Image.OBJ)img,
 					Index,
 					MX,
@@ -844,7 +844,7 @@ namespace Cvb
 			bool ret = ShapeFinderLib.LoadSF(out handle, fileName);
 			// The out value is assigned even on failure, in which case it wraps whatever handle
 			// the native call left, zero to begin with.
-			sf = (SF)handle;
+			sf = handle;
 			return ret;
 		}
 		/// <summary>
@@ -881,7 +881,7 @@ namespace Cvb
 			int ret = ShapeFinderLib.ReleaseSF(ref handle);
 			// sf is replaced by a new SF holding the rewritten value. Other SF objects that copied
 			// the same handle keep the old value and must not be used afterwards.
-			sf = (SF)handle;
+			sf = handle;
 			return ret;
 		}
 		/// <summary>
@@ -928,7 +928,7 @@ namespace Cvb
 			TSFGradientType gradientType)
 		{
 			// The enum is passed as its int value, 0 for Roberts and 1 for Sobel.
-			return (SF)ShapeFinderLib.CreateSFFromImage(
+			return ShapeFinderLib.CreateSFFromImage(
 				(Image.OBJ)image,
 				index,
 				mx, my,
@@ -969,7 +969,7 @@ namespace Cvb
 		{
 			// The result is a separate container with its own reference. Releasing it does not
 			// affect sf, and releasing sf does not affect it.
-			return (SF)ShapeFinderLib.CreateTransformedSF(sf, m);
+			return ShapeFinderLib.CreateTransformedSF(sf, m);
 		}
 		/// <summary>
 		/// Create new shape finder container as copy of a original one by applying a transformation
@@ -986,7 +986,7 @@ namespace Cvb
 			SF sf, double alpha0, double alpha1,
 			int numAccus, int numPerAccu)
 		{
-			return (SF)ShapeFinderLib.CreateRSymmetricSF(
+			return ShapeFinderLib.CreateRSymmetricSF(
 				sf, alpha0, alpha1, numAccus, numPerAccu);
 		}
 
@@ -1007,7 +1007,7 @@ namespace Cvb
 		/// </summary>
 		public static SF CreateDuplicateSF(SF sf)
 		{
-			return (SF)ShapeFinderLib.CreateDuplicateSF(sf);
+			return ShapeFinderLib.CreateDuplicateSF(sf);
 		}
 
 		/// <summary>
@@ -1023,7 +1023,7 @@ namespace Cvb
 		/// </summary>
 		public static SF CreateTranslatedSF(SF sf, int dX, int dY)
 		{
-			return (SF)ShapeFinderLib.CreateTranslatedSF(sf, dX, dY);
+			return ShapeFinderLib.CreateTranslatedSF(sf, dX, dY);
 		}
 
 		/// <summary>
@@ -1039,7 +1039,7 @@ namespace Cvb
 		/// </summary>
 		public static SF CreateContrastReversedSF(SF sf)
 		{
-			return (SF)ShapeFinderLib.CreateContrastReversedSF(sf);
+			return ShapeFinderLib.CreateContrastReversedSF(sf);
 		}
 		/// <summary>
 		/// Create new shape finder container as copy of a original one by reversing the contrast
@@ -1053,7 +1053,7 @@ namespace Cvb
 		/// </summary>
 		public static SF CreateSelectedSF(SF sf, int number) 
 		{
-			return (SF)ShapeFinderLib.CreateSelectedSF(sf, number);
+			return ShapeFinderLib.CreateSelectedSF(sf, number);
 		}
 
 		/// <summary>
@@ -1086,7 +1086,7 @@ namespace Cvb
 		{
 			// Returns the native result unchecked. The documented failure result is NULL, which
 			// shows up here as an SF that wraps zero.
-			return (SF)ShapeFinderLib.CreateSFCircle(r, threshold, (int)gradientType);
+			return ShapeFinderLib.CreateSFCircle(r, threshold, (int)gradientType);
 		}
 
 		/// <summary>
@@ -1127,7 +1127,7 @@ namespace Cvb
 			int threshold,
 			TSFGradientType gradientType)
 		{
-			return (SF)ShapeFinderLib.CreateSFSegment(alpha, length, threshold, (int)gradientType);
+			return ShapeFinderLib.CreateSFSegment(alpha, length, threshold, (int)gradientType);
 		}
 		///<summary>
 		///Get a line-shaped model (either straight or bent)
@@ -1160,7 +1160,7 @@ namespace Cvb
 			  int right, int bottom)
 		{
 			// The returned model is a new container, so the caller owns it separately from sf.
-			return (SF)ShapeFinderLib.DeleteSFFeatures(sf, 
+			return ShapeFinderLib.DeleteSFFeatures(sf, 
 				left, top,
 				right, bottom);		
 		}
@@ -1201,7 +1201,7 @@ namespace Cvb
 		{
 			// Per the remarks, the inputs are left unchanged, so sf1, sf2 and the result each need
 			// their own release.
-			return (SF)ShapeFinderLib.MergeSF(sf1, sf2);	
+			return ShapeFinderLib.MergeSF(sf1, sf2);	
 		}
 
 		/// <summary>
@@ -1236,7 +1236,7 @@ namespace Cvb
 		{
 			// The first argument supplies the training and feature windows used for the
 			// concatenated model.
-			return (SF)ShapeFinderLib.ConcatenateSF(sf1, sf2);
+			return ShapeFinderLib.ConcatenateSF(sf1, sf2);
 		}
 		/// <summary>
 		/// Concatenate two models together
@@ -1542,7 +1542,7 @@ namespace Cvb
 		{
 			// The resulting SF carries no reference of its own. It stays valid only as long as
 			// this SharedSF is not disposed, and a null SharedSF maps to a zero handle.
-			return (ShapeFinder.SF)(obj != null ? obj.Handle : IntPtr.Zero); 
+			return obj != null ? obj.Handle : IntPtr.Zero; 
 		}
 	}
 }
