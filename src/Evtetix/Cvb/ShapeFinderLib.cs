@@ -173,11 +173,10 @@ namespace Evtetix.Cvb {
 		public static extern bool GetSF2EdgeImage(IntPtr img, int Index, out IntPtr ImgOut);
 
 		/// <summary>
-		/// Bound to the wide entry point; despite its name, the string parameter carries the
-		/// comment text.
+		/// Bound to the wide entry point, as LoadSF is.
 		/// </summary>
 		[DllImport (SFLIB, EntryPoint="SetSFCommentW", CharSet=CharSet.Unicode)]
-		public static extern void SetSFComment(IntPtr sf,string FileName);
+		public static extern void SetSFComment(IntPtr sf,string comment);
 
 		/// <summary>
 		/// Returns a native UTF-16 pointer, not a managed string, so callers must marshal it
